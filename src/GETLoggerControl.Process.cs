@@ -106,17 +106,4 @@ namespace ECUFlasher
 
         private void AppendOutput(string t) { txtOutput.AppendText(t); txtOutput.ScrollToEnd(); }
     }
-    /// <summary>
-    /// One plottable column: its Min and Max are computed at load and shown in the tooltip; Visible
-    /// is toggled by the channel checkboxes.
-    /// </summary>
-    public class LogChannel
-    {
-        public string Name { get; set; } = "";
-        public System.Windows.Media.Color Color { get; set; }
-        public bool Visible { get; set; } = true;
-        public double Min { get; set; } = 0;
-        public double Max { get; set; } = 100;
-        public bool IsCalc { get; set; } = false;
-    }
 }
