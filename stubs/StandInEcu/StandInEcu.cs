@@ -73,7 +73,7 @@ namespace StandIn
                 if (on && _wakeStart < 0 && now - _lastEdge >= IdleBeforeInit)
                     _wakeStart = now;
                 // A low pulse of about 25 ms after the idle is the fast init wake-up.
-                if (!on && _wakeStart == _lastEdge && now - _lastEdge is >= 20 and <= 35)
+                if (!on && _wakeStart == _lastEdge && now - _lastEdge is >= 20 and <= 50)
                 {
                     _wakeStart = -1;
                     _mode = Mode.FastInitWoken;
