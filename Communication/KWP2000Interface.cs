@@ -37,7 +37,7 @@ namespace Communication
         volatile bool _stopLink;
         KWP2000AddressMode _addressMode;
         byte _address;
-        long _lastAnswerTime;
+        double _lastAnswerTime;
 
         public KWP2000Interface(KLinePort port)
         {
@@ -178,7 +178,7 @@ namespace Communication
                 DisplayStatusMessage("KWP2000: no answer to the 5-baud init at 0x" + address.ToString("X2"), StatusMessageType.Log);
                 return false;
             }
-            _lastAnswerTime = _clock.ElapsedMilliseconds;
+            _lastAnswerTime = _clock.Elapsed.TotalMilliseconds;
             return true;
         }
 
@@ -246,7 +246,7 @@ namespace Communication
                 }
                 message.Add((byte)b);
             }
-            _lastAnswerTime = _clock.ElapsedMilliseconds;
+            _lastAnswerTime = _clock.Elapsed.TotalMilliseconds;
             if (Checksum(message.Take(message.Count - 1)) != message[^1])
             {
                 DisplayStatusMessage("KWP2000: answer checksum wrong.", StatusMessageType.Log);
@@ -279,11 +279,11 @@ namespace Communication
             return (byte)bytes.Sum(b => (int)b);
         }
 
-        static void SleepUntil(Stopwatch clock, long milliseconds)
+        static void SleepUntil(Stopwatch clock, double milliseconds)
         {
-            long wait = milliseconds - clock.ElapsedMilliseconds;
+            double wait = milliseconds - clock.Elapsed.TotalMilliseconds;
             if (wait > 0)
-                Thread.Sleep((int)wait);
+                Thread.Sleep((int)Math.Ceiling(wait));
         }
     }
 }

@@ -229,8 +229,8 @@ namespace StandIn
                 _mode = Mode.Idle;
                 return;
             }
-            // A request sent too soon after the last answer is not taken (1 ms for the clocks' resolution).
-            if (_messageStart - _lastAnswer < MinRequestGap - 1)
+            // A request sent too soon after the last answer is not taken.
+            if (_messageStart - _lastAnswer < MinRequestGap)
                 return;
             _lastRequest = now;
             long at = now + AnswerDelay;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Communication;
 using Shared;
 using StandIn;
 using Status = Communication.CommunicationInterface.ConnectionStatusType;
@@ -24,7 +23,7 @@ namespace Communication.Tests
 
         public void Dispose() => _ecu.ForceStopCommunication();
 
-        internal static void WaitFor(Func<bool> condition, int milliseconds)
+        static void WaitFor(Func<bool> condition, int milliseconds)
         {
             var waited = Stopwatch.StartNew();
             while (!condition() && waited.ElapsedMilliseconds < milliseconds)
