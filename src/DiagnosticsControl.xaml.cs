@@ -502,6 +502,7 @@ namespace ECUFlasher
                     {
                         Dispatcher.Invoke(() =>
                         {
+                            _liveMvbActive = false;
                             btnReadMVB.IsEnabled = true;
                             btnLiveMVB.IsEnabled = true;
                             btnLiveMVB.Content = "Live MVB";

@@ -60,7 +60,7 @@ namespace ECUFlasher
             // Prefers TIME or TimeStamp, then any name containing "time"; if none match, the first
             // column is used as time.
             string timeCol = headers.FirstOrDefault(h => h.Equals("TIME", StringComparison.OrdinalIgnoreCase)
-                || h.Equals("TimeStamp", StringComparison.OrdinalIgnoreCase) || h.ToLower().Contains("time")) ?? headers[0];
+                || h.Equals("TimeStamp", StringComparison.OrdinalIgnoreCase)) ?? headers.FirstOrDefault(h => h.ToLower().Contains("time")) ?? headers[0];
             for (int i = dataStart; i < lines.Length; i++)
             {
                 string ln = lines[i].Trim();
@@ -119,7 +119,7 @@ namespace ECUFlasher
                 var r2 = lines[unitIdx].Split(',').Select(h => h.Trim().Trim('"')).ToList();
                 var headers = new List<string>();
                 for (int j = 0; j < r1.Count; j++) { string unit = j < r2.Count ? r2[j] : ""; headers.Add(!string.IsNullOrEmpty(unit) ? unit : r1[j]); }
-                _timeCol = headers.FirstOrDefault(h => h.Equals("TIME",StringComparison.OrdinalIgnoreCase)||h.Equals("TimeStamp",StringComparison.OrdinalIgnoreCase)||h.ToLower().Contains("time")) ?? headers[0];
+                _timeCol = headers.FirstOrDefault(h => h.Equals("TIME",StringComparison.OrdinalIgnoreCase)||h.Equals("TimeStamp",StringComparison.OrdinalIgnoreCase)) ?? headers.FirstOrDefault(h => h.ToLower().Contains("time")) ?? headers[0];
                 for (int i = dataStart; i < lines.Length; i++)
                 {
                     string ln = lines[i].Trim(); if (string.IsNullOrEmpty(ln)) continue;
@@ -349,10 +349,10 @@ namespace ECUFlasher
                 }
 
                 int fatsStart = 4200, fatsEnd = 6500;
-                // TryParse writes 0 when parsing fails, so bad input makes the range start or end
-                // at 0 instead of keeping the defaults above.
-                int.TryParse(txtFATSStart?.Text ?? "4200", out fatsStart);
-                int.TryParse(txtFATSEnd?.Text ?? "6500", out fatsEnd);
+                // TryParse writes 0 when parsing fails, so bad input falls back to the defaults
+                // above.
+                if (!int.TryParse(txtFATSStart?.Text ?? "4200", out fatsStart)) fatsStart = 4200;
+                if (!int.TryParse(txtFATSEnd?.Text ?? "6500", out fatsEnd)) fatsEnd = 6500;
 
                 double fats = CalcFATS(viewRows, fatsStart, fatsEnd);
                 txtFATS.Text = fats > 0 ? fats.ToString("F3") + "s" : "--";
@@ -372,6 +372,7 @@ namespace ECUFlasher
                     var pk = viewRows.Where(r => r.ContainsKey("HP_Est") && r.ContainsKey(_rpmCol)).OrderByDescending(r => r["HP_Est"]).FirstOrDefault();
                     if (pk != null) { txtPeakHP.Text = pk["HP_Est"].ToString("F0") + " hp"; txtPeakHPRPM.Text = "@ " + pk[_rpmCol].ToString("F0") + " RPM"; }
                 }
+                else { txtPeakHP.Text = "--"; txtPeakHPRPM.Text = ""; }
                 if (rows2 != null && rows2.Any(r => r.ContainsKey("HP_Est")))
                 {
                     double pk2 = rows2.Where(r => r.ContainsKey("HP_Est")).Max(r => r["HP_Est"]);
@@ -385,6 +386,7 @@ namespace ECUFlasher
                     var pk = viewRows.Where(r => r.ContainsKey("TQ_Est") && r.ContainsKey(_rpmCol)).OrderByDescending(r => r["TQ_Est"]).FirstOrDefault();
                     if (pk != null) { txtPeakTQ.Text = pk["TQ_Est"].ToString("F0") + " lb-ft"; txtPeakTQRPM.Text = "@ " + pk[_rpmCol].ToString("F0") + " RPM"; }
                 }
+                else { txtPeakTQ.Text = "--"; txtPeakTQRPM.Text = ""; }
                 if (rows2 != null && rows2.Any(r => r.ContainsKey("TQ_Est")))
                 {
                     double pk2 = rows2.Where(r => r.ContainsKey("TQ_Est")).Max(r => r["TQ_Est"]);
@@ -400,6 +402,7 @@ namespace ECUFlasher
                     txtPeakBoostActual.Text = pkA.ToString("F1");
                     txtPeakBoostDesired.Text = pkD > 0 ? pkD.ToString("F1") : "--";
                 }
+                else { txtPeakBoostActual.Text = "--  /  --"; txtPeakBoostDesired.Text = "Act / Desired"; }
                 if (rows2 != null && rows2.Any(r => r.ContainsKey("BoostActual_PSI")))
                 {
                     double pk2 = rows2.Where(r => r.ContainsKey("BoostActual_PSI")).Max(r => r["BoostActual_PSI"]);
@@ -414,17 +417,21 @@ namespace ECUFlasher
                 if (afrSrc != null && viewRows.Any(r => r.ContainsKey(afrSrc) && r.ContainsKey(_loadCol) && r[_loadCol] > _loadThreshold))
                 {
                     double rich = viewRows.Where(r => r.ContainsKey(afrSrc) && r.ContainsKey(_loadCol) && r[_loadCol] > _loadThreshold).Min(r => r[afrSrc]);
+                    // A lambda column (values below 5, as for the target AFR) is turned into AFR.
+                    if (rich < 5.0) rich *= 14.7;
                     // Lambda here is AFR / 14.7, e.g. 11.76 becomes 0.800.
                     double lam = rich / 14.7;
                     txtMinAFR.Text = rich.ToString("F2") + ":1";
                     txtMinAFRLambda.Text = "λ " + lam.ToString("F3");
                 }
+                else { txtMinAFR.Text = "--"; txtMinAFRLambda.Text = ""; }
                 if (rows2 != null)
                 {
                     string afrSrc2 = rows2.Any(r => r.ContainsKey(_wbafrCol)) ? _wbafrCol : (rows2.Any(r => r.ContainsKey("AFR_Calc")) ? "AFR_Calc" : null);
                     if (afrSrc2 != null && rows2.Any(r => r.ContainsKey(afrSrc2) && r.ContainsKey(_loadCol) && r[_loadCol] > _loadThreshold))
                     {
                         double rich2 = rows2.Where(r => r.ContainsKey(afrSrc2) && r.ContainsKey(_loadCol) && r[_loadCol] > _loadThreshold).Min(r => r[afrSrc2]);
+                        if (rich2 < 5.0) rich2 *= 14.7;
                         txtMinAFRCompare.Text = "vs " + rich2.ToString("F2") + ":1";
                         txtMinAFRCompare.Visibility = Visibility.Visible;
                     }

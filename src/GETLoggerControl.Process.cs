@@ -60,6 +60,7 @@ namespace ECUFlasher
                     CreateNoWindow = true
                 };
 
+                _loggerProcess?.Dispose();
                 _loggerProcess = new Process { StartInfo = psi, EnableRaisingEvents = true };
                 // Output events arrive on worker threads, so text is marshalled to the UI thread
                 // before touching the text box.

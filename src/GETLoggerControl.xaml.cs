@@ -136,7 +136,10 @@ namespace ECUFlasher
                 LoadSavedLoggerSettings();
 
                 // Save settings when things change
-                cmbInterface.SelectionChanged += (s2, e2) => SaveLoggerSettings();
+                // Unsubscribing first keeps a repeated Loaded event from attaching the handler
+                // twice.
+                cmbInterface.SelectionChanged -= Interface_SelectionChanged;
+                cmbInterface.SelectionChanged += Interface_SelectionChanged;
             }
             catch (Exception ex)
             {
@@ -204,6 +207,8 @@ namespace ECUFlasher
         }
 
         private void ComPort_DropDownOpened(object s, EventArgs e) => RefreshComPorts();
+
+        private void Interface_SelectionChanged(object s, SelectionChangedEventArgs e) => SaveLoggerSettings();
 
         private void BrowseConfig_Click(object s, RoutedEventArgs e)
         {
