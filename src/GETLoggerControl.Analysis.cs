@@ -45,17 +45,17 @@ namespace ECUFlasher
             if (headerIdx < 0) throw new Exception("Could not find header row.");
             // Layout assumed: header row, one skipped row, a name row at header+2, data from
             // header+3 on.
-            int unitIdx = headerIdx + 2, dataStart = headerIdx + 3;
-            if (unitIdx >= lines.Length || dataStart >= lines.Length) throw new Exception("File format not recognised.");
+            int nameIdx = headerIdx + 2, dataStart = headerIdx + 3;
+            if (nameIdx >= lines.Length || dataStart >= lines.Length) throw new Exception("File format not recognised.");
             var r1 = lines[headerIdx].Split(',').Select(h => h.Trim().Trim('"')).ToList();
-            var r2 = lines[unitIdx].Split(',').Select(h => h.Trim().Trim('"')).ToList();
+            var r2 = lines[nameIdx].Split(',').Select(h => h.Trim().Trim('"')).ToList();
             var headers = new List<string>();
             for (int j = 0; j < r1.Count; j++)
             {
-                string unit = j < r2.Count ? r2[j] : "";
+                string name = j < r2.Count ? r2[j] : "";
                 // The header+2 row wins when it has a value for that column; the header row is
                 // used only where that cell is empty.
-                headers.Add(!string.IsNullOrEmpty(unit) ? unit : r1[j]);
+                headers.Add(!string.IsNullOrEmpty(name) ? name : r1[j]);
             }
             // Prefers TIME or TimeStamp, then any name containing "time"; if none match, the first
             // column is used as time.
@@ -113,12 +113,12 @@ namespace ECUFlasher
                     if (!string.IsNullOrEmpty(ln) && !ln.StartsWith("#") && ln.Split(',').Length > 5) { headerIdx = i; break; }
                 }
                 if (headerIdx < 0) { MessageBox.Show("Could not find header row."); return; }
-                int unitIdx = headerIdx + 2, dataStart = headerIdx + 3;
-                if (unitIdx >= lines.Length || dataStart >= lines.Length) { MessageBox.Show("File format not recognised."); return; }
+                int nameIdx = headerIdx + 2, dataStart = headerIdx + 3;
+                if (nameIdx >= lines.Length || dataStart >= lines.Length) { MessageBox.Show("File format not recognised."); return; }
                 var r1 = lines[headerIdx].Split(',').Select(h => h.Trim().Trim('"')).ToList();
-                var r2 = lines[unitIdx].Split(',').Select(h => h.Trim().Trim('"')).ToList();
+                var r2 = lines[nameIdx].Split(',').Select(h => h.Trim().Trim('"')).ToList();
                 var headers = new List<string>();
-                for (int j = 0; j < r1.Count; j++) { string unit = j < r2.Count ? r2[j] : ""; headers.Add(!string.IsNullOrEmpty(unit) ? unit : r1[j]); }
+                for (int j = 0; j < r1.Count; j++) { string name = j < r2.Count ? r2[j] : ""; headers.Add(!string.IsNullOrEmpty(name) ? name : r1[j]); }
                 _timeCol = headers.FirstOrDefault(h => h.Equals("TIME",StringComparison.OrdinalIgnoreCase)||h.Equals("TimeStamp",StringComparison.OrdinalIgnoreCase)) ?? headers.FirstOrDefault(h => h.ToLower().Contains("time")) ?? headers[0];
                 for (int i = dataStart; i < lines.Length; i++)
                 {
@@ -348,11 +348,10 @@ namespace ECUFlasher
                     if (vr2.Count > 0) rows2 = vr2;
                 }
 
-                int fatsStart = 4200, fatsEnd = 6500;
                 // TryParse writes 0 when parsing fails, so bad input falls back to the defaults
-                // above.
-                if (!int.TryParse(txtFATSStart?.Text ?? "4200", out fatsStart)) fatsStart = 4200;
-                if (!int.TryParse(txtFATSEnd?.Text ?? "6500", out fatsEnd)) fatsEnd = 6500;
+                // here.
+                if (!int.TryParse(txtFATSStart?.Text ?? "4200", out int fatsStart)) fatsStart = 4200;
+                if (!int.TryParse(txtFATSEnd?.Text ?? "6500", out int fatsEnd)) fatsEnd = 6500;
 
                 double fats = CalcFATS(viewRows, fatsStart, fatsEnd);
                 txtFATS.Text = fats > 0 ? fats.ToString("F3") + "s" : "--";
@@ -516,10 +515,8 @@ namespace ECUFlasher
                 var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 2, 0, 2) };
                 sp.Children.Add(new Border { Width = 12, Height = 12, Background = new SolidColorBrush(ch.Color), Margin = new System.Windows.Thickness(0, 0, 4, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center, ToolTip = ch.IsCalc ? "Calculated" : "Logged" });
                 var cb = new System.Windows.Controls.CheckBox { IsChecked = ch.Visible, VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = new SolidColorBrush(ch.Color) };
-                // Copies to a local so each handler closure binds to its own channel.
-                ECUFlasher.LogChannel chLocal= ch;
-                cb.Checked += (s, e) => { chLocal.Visible = true; RedrawChart(); };
-                cb.Unchecked += (s, e) => { chLocal.Visible = false; RedrawChart(); };
+                cb.Checked += (s, e) => { ch.Visible = true; RedrawChart(); };
+                cb.Unchecked += (s, e) => { ch.Visible = false; RedrawChart(); };
                 sp.Children.Add(cb);
                 if (ch.IsCalc) sp.Children.Add(new TextBlock { Text = "⚡", Foreground = new SolidColorBrush(Color.FromRgb(180,180,0)), FontSize = 9, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new System.Windows.Thickness(0,0,2,0) });
                 sp.Children.Add(new TextBlock { Text = ch.Name, Foreground = new SolidColorBrush(ch.Color), FontSize = 11, FontFamily = new System.Windows.Media.FontFamily("Consolas"), VerticalAlignment = System.Windows.VerticalAlignment.Center, ToolTip = ch.Name + "  Min:" + ch.Min.ToString("F3") + "  Max:" + ch.Max.ToString("F3") });
