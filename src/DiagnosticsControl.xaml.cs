@@ -112,7 +112,7 @@ namespace ECUFlasher
             }
         }
 
-        KWP2000Interface_ViewModel GetKWP2000ViewModel() => App?.CommInterfaceViewModel as KWP2000Interface_ViewModel;
+        KWP2000Interface_ViewModel GetKWP2000ViewModel() => App?.CommInterfaceViewModel;
 
         bool CheckConnectedOrWarn()
         {
@@ -604,10 +604,7 @@ namespace ECUFlasher
                                 }
                                 else
                                 {
-                                    byte[] blocks;
-                                    var blockResult = GetSelectedBlocksSafe();
-                                    blocks = blockResult.Blocks;
-                                    var blockMap = blockResult.BlockMap;
+                                    var (blocks, blockMap) = GetSelectedBlocksSafe();
                                     // An empty array here also covers an invalid block number,
                                     // because GetSelectedBlocksSafe turns the validation error
                                     // into an empty list.
