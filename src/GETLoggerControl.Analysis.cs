@@ -348,10 +348,9 @@ namespace ECUFlasher
                     if (vr2.Count > 0) rows2 = vr2;
                 }
 
-                // TryParse writes 0 when parsing fails, so bad input falls back to the defaults
-                // here.
-                if (!int.TryParse(txtFATSStart?.Text ?? "4200", out int fatsStart)) fatsStart = 4200;
-                if (!int.TryParse(txtFATSEnd?.Text ?? "6500", out int fatsEnd)) fatsEnd = 6500;
+                // A missing box or text that doesn't parse falls back to the default range.
+                if (!int.TryParse(txtFATSStart?.Text, out int fatsStart)) fatsStart = 4200;
+                if (!int.TryParse(txtFATSEnd?.Text, out int fatsEnd)) fatsEnd = 6500;
 
                 double fats = CalcFATS(viewRows, fatsStart, fatsEnd);
                 txtFATS.Text = fats > 0 ? fats.ToString("F3") + "s" : "--";
